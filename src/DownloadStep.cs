@@ -63,20 +63,29 @@ namespace CommunityInstaller
 
         private async Task CopyAsync(Stream input, long length, CancellationToken cancelToken)
         {
-            using (var output = File.Create(OutputPath))
+            try
             {
-                var buffer = new byte[81920];
-                long done = 0;
-                int read;
-                while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancelToken)) > 0)
+                using (var output = File.Create(OutputPath))
                 {
-                    await output.WriteAsync(buffer, 0, read, cancelToken);
-                    done += read;
-                    // Whole percents only, so that the console prints a line a percent at most.
-                    var percent = length > 0 ? Math.Floor(100.0 * done / length) : 0;
-                    if (percent != Progress.ProgressPercent)
-                        Progress.ProgressPercent = percent;
+                    var buffer = new byte[81920];
+                    long done = 0;
+                    int read;
+                    while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancelToken)) > 0)
+                    {
+                        await output.WriteAsync(buffer, 0, read, cancelToken);
+                        done += read;
+                        // Whole percents only, so that the console prints a line a percent at most.
+                        var percent = length > 0 ? Math.Floor(100.0 * done / length) : 0;
+                        if (percent != Progress.ProgressPercent)
+                            Progress.ProgressPercent = percent;
+                    }
                 }
+            }
+            catch (Exception)
+            {
+                // A failed step is not undone, so a partial download is removed here.
+                File.Delete(OutputPath);
+                throw;
             }
         }
 

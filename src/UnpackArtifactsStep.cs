@@ -47,7 +47,7 @@ namespace CommunityInstaller
                 Directory.CreateDirectory(dest);
                 // The trailing separator makes the prefix check in GetEntryPath match whole
                 // directory names, so a sibling such as "C:\AppX" does not pass for "C:\App".
-                var destRoot = Path.GetFullPath(dest).TrimEnd('\\') + '\\';
+                var destRoot = Path.GetFullPath(dest).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 Progress.MainText = "Unpacking files...";
                 Progress.SubText = "Unpacking files";
                 Progress.ProgressPercent = 0;
@@ -100,7 +100,7 @@ namespace CommunityInstaller
             var fullPath = Path.GetFullPath(Path.Combine(destRoot, key.Replace('/', '\\')));
             // Rejects any entry that resolves outside the destination, so a crafted key cannot
             // write elsewhere on disk.
-            if (!(fullPath.TrimEnd('\\') + '\\').StartsWith(destRoot, StringComparison.OrdinalIgnoreCase))
+            if (!(fullPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(destRoot, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException($"Archive entry '{key}' is outside of the destination directory");
             }

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using CommunityInstaller.Cmd;
+using Microsoft.Win32;
+using Xunit;
+
+namespace CommunityInstaller.Tests
+{
+    /// <summary>
+    /// A temporary folder for one test, with packages made in it; disposing it also removes what an
+    /// installation registers on this machine.
+    /// </summary>
+    public sealed class TestFolder : IDisposable
+    {
+        public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "installer-test-" + Guid.NewGuid().ToString("N"));
+        public string InstallDir => System.IO.Path.Combine(Path, "install");
+        public string LogFile => System.IO.Path.Combine(Path, "log.txt");
+
+        public TestFolder()
+        {
+            Directory.CreateDirectory(Path);
+        }
+
+        /// <summary>
+        /// Runs the program as Main does, in the console, on this folder's install dir and log.
+        /// </summary>
+        public int Run(params string[] args)
+        {
+            var all = new List<string>(args) { "--quiet", "--test-install-dir=" + InstallDir, "--log-output-file=" + LogFile };
+            var settings = InstallerSettings.FromArgs(all);
+            return CommandResolver.Resolve(settings).Run(settings);
+        }
+
+        public string Log => File.ReadAllText(LogFile);
+
+        /// <summary>
+        /// Makes a 7z package of manifest.json and the given files (path with '/', content).
+        /// </summary>
+        public string Package(string name, string manifestJson, params (string path, string content)[] files)
+        {
+            var root = System.IO.Path.Combine(Path, "src-" + name);
+            Directory.CreateDirectory(root);
+            if (manifestJson != null)
+                File.WriteAllText(System.IO.Path.Combine(root, "manifest.json"), manifestJson);
+            foreach (var (path, content) in files)
+            {
+                var file = System.IO.Path.Combine(root, path);
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+                File.WriteAllText(file, content);
+            }
+            var package = System.IO.Path.Combine(Path, name + ".7z");
+            var zip = Process.Start(new ProcessStartInfo("7z", $"a -bd \"{package}\" .") { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
+            zip.StandardOutput.ReadToEnd();
+            zip.WaitForExit();
+            Assert.Equal(0, zip.ExitCode);
+            return package;
+        }
+
+        public static string Manifest(string version, string actions = "", string extra = "") =>
+            $"{{ \"version\": \"{version}\", \"displayVersion\": \"1.0.{version}\", \"actions\": [ {actions} ] {extra} }}";
+
+        public static object UninstallEntry(string name) =>
+            Registry.LocalMachine.OpenSubKey(RegisterProductStep.UninstallKey)?.GetValue(name);
+
+        public static object RunValue(string name) =>
+            Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")?.GetValue(name);
+
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(RegisterProductStep.UninstallKey, false);
+            Directory.Delete(Path, true);
+        }
+    }
+
+    /// <summary>
+    /// Serves files over HTTP on 127.0.0.1; a path it doesn't hold answers 404.
+    /// </summary>
+    public sealed class TestServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        public Dictionary<string, byte[]> Files { get; } = new Dictionary<string, byte[]>();
+
+        /// <summary>
+        /// While reset, a request waits before it is answered.
+        /// </summary>
+        public ManualResetEventSlim Open { get; } = new ManualResetEventSlim(true);
+        public string Url { get; }
+
+        public TestServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = _listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                Open.Wait(TimeSpan.FromSeconds(30));
+                if (Files.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out var data))
+                {
+                    context.Response.ContentLength64 = data.Length;
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                }
+                else
+                {
+                    context.Response.StatusCode = 404;
+                }
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            Open.Set();
+            _listener.Close();
+        }
+    }
+}
