@@ -73,6 +73,7 @@ namespace CommunityInstaller.Tests
         public void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(RegisterProductStep.UninstallKey, false);
+            Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").DeleteValue("app", false);
             Directory.Delete(Path, true);
         }
     }

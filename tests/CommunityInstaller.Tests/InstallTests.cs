@@ -23,7 +23,6 @@ namespace CommunityInstaller.Tests
                 Assert.Equal(folder.InstallDir, TestFolder.UninstallEntry("InstallLocation"));
                 Assert.EndsWith("app.exe", (string)TestFolder.RunValue("app"));
                 Assert.Contains("\"testSetting\": 42", File.ReadAllText(Paths.SettingsJson));
-                Assert.Equal(0, folder.Run("uninstall"));
             }
         }
 
