@@ -61,8 +61,34 @@ namespace CommunityInstaller.Tests
             return package;
         }
 
+        /// <summary>
+        /// Compiles a program that writes its arguments to the file CHILD_ARGS_FILE names and to
+        /// its output, then exits with the code CHILD_EXIT gives (default 0).
+        /// </summary>
+        public string ChildProgram(string name)
+        {
+            var source = System.IO.Path.Combine(Path, "child.cs");
+            File.WriteAllText(source, "class Child { static int Main(string[] args) { var line = string.Join(\" \", args); " +
+                "System.IO.File.WriteAllText(System.Environment.GetEnvironmentVariable(\"CHILD_ARGS_FILE\"), line); System.Console.WriteLine(\"child: \" + line); " +
+                "return int.Parse(System.Environment.GetEnvironmentVariable(\"CHILD_EXIT\") ?? \"0\"); } }");
+            var program = System.IO.Path.Combine(Path, name);
+            var compiler = Process.Start(new ProcessStartInfo("mcs", $"-out:\"{program}\" \"{source}\"") { UseShellExecute = false });
+            compiler.WaitForExit();
+            Assert.Equal(0, compiler.ExitCode);
+            Environment.SetEnvironmentVariable("CHILD_ARGS_FILE", ChildArgsFile);
+            return program;
+        }
+
+        public string ChildArgsFile => System.IO.Path.Combine(Path, "child-args.txt");
+
         public static string Manifest(string version, string actions = "", string extra = "") =>
             $"{{ \"version\": \"{version}\", \"displayVersion\": \"1.0.{version}\", \"actions\": [ {actions} ] {extra} }}";
+
+        /// <summary>
+        /// The program's analytics; with no write key configured it sends nothing.
+        /// </summary>
+        public static Analytics.IAnalytics Analytics { get; } = new Analytics.SegmentApi(new InstallerSettings(Command.CheckForUpdate),
+            new Analytics.TrackingSettings(new Analytics.TrackingIdCreator()), new Stubs.Version());
 
         public static object UninstallEntry(string name) =>
             Registry.LocalMachine.OpenSubKey(RegisterProductStep.UninstallKey)?.GetValue(name);
