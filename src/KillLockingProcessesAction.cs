@@ -113,6 +113,15 @@ namespace CommunityInstaller
       
             }
 
+            return PromptWithDialog(processes);
+        }
+
+        /// <summary>
+        /// Kept apart from PromptForAction because it names WPF types: an unattended run never
+        /// loads them, so it also runs where WPF can't.
+        /// </summary>
+        private static PromptForActionResult PromptWithDialog(List<ResourceManager.RMProcessInfo> processes)
+        {
             var currentApp = Application.Current;
             if (currentApp == null)
             {
