@@ -12,7 +12,6 @@ namespace Windows.Data.Json
     {
         JToken Token { get; }
         JsonObject GetObject();
-        string Stringify();
     }
 
     public class JsonValue : IJsonValue
@@ -40,7 +39,6 @@ namespace Windows.Data.Json
         }
 
         public JsonObject GetObject() => (JsonObject)Wrap(Token);
-        public string Stringify() => Token.ToString(Formatting.None);
     }
 
     public class JsonObject : IJsonValue
@@ -110,7 +108,6 @@ namespace Windows.Data.Json
         public static JsonArray Parse(string input) => new JsonArray(JArray.Parse(input));
 
         public JsonObject GetObject() => throw new System.InvalidOperationException("JSON value is an array, not an object");
-        public string Stringify() => _array.ToString(Formatting.None);
 
         public IEnumerator<IJsonValue> GetEnumerator() => _array.Select(JsonValue.Wrap).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
