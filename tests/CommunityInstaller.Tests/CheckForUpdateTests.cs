@@ -27,7 +27,10 @@ namespace CommunityInstaller.Tests
 
                 server.Open.Reset();
                 var download = Task.Run(() => Transfer().StartDownloadAsync(server.Url + "setup.exe", null));
-                Assert.True(SpinWait.SpinUntil(() => Transfer().CurrentState == BackgroundTransferState.DownloadInProgress, TimeSpan.FromSeconds(30)));
+                // Checked once the transfer has reached the server: a job is created suspended,
+                // and CurrentState cancels a suspended job.
+                Assert.True(server.Requested.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(BackgroundTransferState.DownloadInProgress, Transfer().CurrentState);
                 Assert.Equal((int)UpdateHandlerStatus.AlreadyDownloadingInBackground, folder.Run("check-for-update", "--background-download"));
 
                 server.Open.Set();

@@ -116,6 +116,11 @@ namespace CommunityInstaller.Tests
         /// While reset, a request waits before it is answered.
         /// </summary>
         public ManualResetEventSlim Open { get; } = new ManualResetEventSlim(true);
+
+        /// <summary>
+        /// Set once a request has arrived.
+        /// </summary>
+        public ManualResetEventSlim Requested { get; } = new ManualResetEventSlim(false);
         public string Url { get; }
 
         public TestServer()
@@ -143,6 +148,7 @@ namespace CommunityInstaller.Tests
                 {
                     return;
                 }
+                Requested.Set();
                 Open.Wait(TimeSpan.FromSeconds(30));
                 if (Files.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out var data))
                 {
