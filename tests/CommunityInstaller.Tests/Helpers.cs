@@ -23,6 +23,7 @@ namespace CommunityInstaller.Tests
 
         public TestFolder()
         {
+            Unregister();
             Directory.CreateDirectory(Path);
         }
 
@@ -96,10 +97,15 @@ namespace CommunityInstaller.Tests
         public static object RunValue(string name) =>
             Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run")?.GetValue(name);
 
-        public void Dispose()
+        private static void Unregister()
         {
             Registry.LocalMachine.DeleteSubKeyTree(RegisterProductStep.UninstallKey, false);
             Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").DeleteValue("app", false);
+        }
+
+        public void Dispose()
+        {
+            Unregister();
             Directory.Delete(Path, true);
         }
     }
