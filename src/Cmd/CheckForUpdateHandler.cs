@@ -159,14 +159,7 @@ namespace CommunityInstaller.Cmd
             // Integer division truncates to whole MiB, so an installer under 1 MiB shows as 0.
             var installerSize = installerLength / 1024 / 1024;
 
-            var d = new NewVersionFoundDialog(_logManager, _analytics, settings, releasedVersion, releasedDisplayVersion, installerUrl,
-                fallbackUrl, installerSize);
-
-            // The dialog runs its own WPF Application loop; this blocks until the window closes.
-            var app = new System.Windows.Application();
-            app.Run(d);
-
-            if (d.Accepted)
+            if (ShowNewVersionDialog(settings, releasedVersion, releasedDisplayVersion, installerUrl, fallbackUrl, installerSize))
             {
                 _analytics.TrackActionAcceptUpdate();
                 return UpdateHandlerStatus.UpdateStarted;
@@ -174,6 +167,23 @@ namespace CommunityInstaller.Cmd
             
             _analytics.TrackActionCancelUpdate();
             return UpdateHandlerStatus.DismissedUpdate;
+        }
+
+        /// <summary>
+        /// Kept apart from UpdateAsync because it names WPF types: the runs that never show the
+        /// dialog don't load them, so they also run where WPF can't.
+        /// </summary>
+        private bool ShowNewVersionDialog(InstallerSettings settings, string releasedVersion, string releasedDisplayVersion,
+            string installerUrl, string fallbackUrl, long installerSize)
+        {
+            var d = new NewVersionFoundDialog(_logManager, _analytics, settings, releasedVersion, releasedDisplayVersion, installerUrl,
+                fallbackUrl, installerSize);
+
+            // The dialog runs its own WPF Application loop; this blocks until the window closes.
+            var app = new System.Windows.Application();
+            app.Run(d);
+
+            return d.Accepted;
         }
     }
 }

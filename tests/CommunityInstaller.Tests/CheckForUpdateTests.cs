@@ -101,6 +101,28 @@ namespace CommunityInstaller.Tests
             new AppcastParser(new ConsoleLogManager().GetLog<AppcastParser>(), Feed.Replace("VISIBILITY", visibility), installedDisplayVersion, canary, paying, force, "user-1");
 
         [Fact]
+        public void ChecksTheFeedOfTheInstallationAndDownloadsTheUpdate()
+        {
+            using (var folder = new TestFolder())
+            using (var server = new TestServer())
+            {
+                server.Files["appcast.xml"] = System.Text.Encoding.UTF8.GetBytes(Feed.Replace("VISIBILITY", "0").Replace("http://host/", server.Url));
+                server.Files["delta-20-30.exe"] = new byte[] { 1, 2, 3 };
+                folder.Run("install", "-package", folder.Package("v20", TestFolder.Manifest("20", extra: $", \"channelUrl\": \"{server.Url}appcast.xml\"")));
+
+                Assert.Equal((int)UpdateHandlerStatus.UpdateAvailable, folder.Run("check-for-update", "--check-available"));
+                Assert.Equal((int)UpdateHandlerStatus.UpToDate, folder.Run("check-for-update", "--force=false"));
+                Assert.Equal((int)UpdateHandlerStatus.TechnicalError, folder.Run("check-for-update", "--check-available", "--test-channel-url=" + server.Url + "missing.xml"));
+
+                Assert.Equal((int)UpdateHandlerStatus.DownloadingInBackground, folder.Run("check-for-update", "--background-download"));
+                var (path, fallbackUrl) = Transfer().CompleteAsync().Result;
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
+                Assert.Equal(server.Url + "full-3.exe", fallbackUrl);
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void AppcastParserReadsTheItemAndChoosesTheInstaller()
         {
             var parser = Parse("0");
