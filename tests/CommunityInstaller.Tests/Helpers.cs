@@ -80,6 +80,43 @@ namespace CommunityInstaller.Tests
             return program;
         }
 
+        /// <summary>
+        /// Builds an executable that runs the installer's Main and carries the file as the
+        /// RT_RCDATA resource of that name (a .res made by windres), as the installer is handed out.
+        /// </summary>
+        public string InstallerWithResource(string resourceName, string file)
+        {
+            var rc = System.IO.Path.Combine(Path, "package.rc");
+            File.WriteAllText(rc, $"{resourceName} RCDATA \"{file}\"");
+            var res = System.IO.Path.Combine(Path, "package.res");
+            RunTool("x86_64-w64-mingw32-windres", $"--preprocessor=cat -i \"{rc}\" -O res -o \"{res}\"");
+            var source = System.IO.Path.Combine(Path, "installer.cs");
+            File.WriteAllText(source, "class Installer { static int Main(string[] args) => (int)System.Reflection.Assembly.LoadFrom(@\"" +
+                typeof(Program).Assembly.Location + "\").EntryPoint.Invoke(null, new object[] { args }); }");
+            var installer = System.IO.Path.Combine(Path, "installer.exe");
+            RunTool("mcs", $"-win32res:\"{res}\" -out:\"{installer}\" \"{source}\"");
+            return installer;
+        }
+
+        /// <summary>
+        /// Runs an executable under Mono as its own process, with the switches Run adds.
+        /// </summary>
+        public int Start(string executable, params string[] args)
+        {
+            var all = string.Join(" ", args) + $" --quiet --test-install-dir=\"{InstallDir}\" --log-output-file=\"{LogFile}\"";
+            var process = Process.Start(new ProcessStartInfo("mono", $"\"{executable}\" {all}") { UseShellExecute = false, RedirectStandardOutput = true });
+            process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+
+        private static void RunTool(string tool, string arguments)
+        {
+            var process = Process.Start(new ProcessStartInfo(tool, arguments) { UseShellExecute = false });
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+        }
+
         public string ChildArgsFile => System.IO.Path.Combine(Path, "child-args.txt");
 
         public static string Manifest(string version, string actions = "", string extra = "") =>

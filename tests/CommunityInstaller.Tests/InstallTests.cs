@@ -27,6 +27,23 @@ namespace CommunityInstaller.Tests
         }
 
         [Fact]
+        public void InstallsThePackageEmbeddedInTheExecutable()
+        {
+            using (var folder = new TestFolder())
+            {
+                var package = folder.Package("v1", TestFolder.Manifest("100"), ("a.txt", "embedded"));
+
+                Assert.Equal(0, folder.Start(folder.InstallerWithResource("DockerDesktop", package), "install"));
+                Assert.Equal("embedded", File.ReadAllText(Path.Combine(folder.InstallDir, "a.txt")));
+                Assert.Equal("1.0.100", TestFolder.UninstallEntry("DisplayVersion"));
+                Assert.Contains("Using package: res:DockerDesktop", folder.Log);
+
+                Assert.Equal(1, folder.Start(folder.InstallerWithResource("Other", package), "install", "--disable-version-check"));
+                Assert.Contains("Installation failed", folder.Log);
+            }
+        }
+
+        [Fact]
         public void DownloadsAPackageFromAUrl()
         {
             using (var folder = new TestFolder())
