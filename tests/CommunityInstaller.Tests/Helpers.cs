@@ -21,10 +21,16 @@ namespace CommunityInstaller.Tests
         public string InstallDir => System.IO.Path.Combine(Path, "install");
         public string LogFile => System.IO.Path.Combine(Path, "log.txt");
 
+        /// <summary>
+        /// The msi.dll stand-in's installed products; none until a test writes the file.
+        /// </summary>
+        public string MsiProducts => System.IO.Path.Combine(Path, "msi-products.txt");
+
         public TestFolder()
         {
             Unregister();
             Directory.CreateDirectory(Path);
+            Environment.SetEnvironmentVariable("MSI_PRODUCTS", MsiProducts);
         }
 
         /// <summary>

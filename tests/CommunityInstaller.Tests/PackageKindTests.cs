@@ -22,6 +22,27 @@ namespace CommunityInstaller.Tests
         }
 
         [Fact]
+        public void ALegacyMsiInstallationIsRemovedFirstAndOneThatStaysCancels()
+        {
+            using (var folder = new TestFolder())
+            {
+                const string upgradeCode = "{6E2F3AC9-FBD2-47AC-BDB9-0D8364594C06}";
+                string first = upgradeCode + " {00000000-0000-0000-0000-000000000001}\n", second = upgradeCode + " {00000000-0000-0000-0000-000000000002}\n";
+                var package = folder.Package("v1", TestFolder.Manifest("100"), ("a.txt", "a"));
+                File.WriteAllText(folder.MsiProducts, first);
+
+                Assert.Equal(0, folder.Run("install", "-package", package));
+                Assert.Equal("", File.ReadAllText(folder.MsiProducts));
+                Assert.Contains("Uninstalling msi based installation", folder.Log);
+
+                File.WriteAllText(folder.MsiProducts, first + second);
+                Assert.Equal(2, folder.Run("install", "-package", package, "--disable-version-check"));
+                Assert.Equal(second, File.ReadAllText(folder.MsiProducts));
+                Assert.Contains("MSI Uninstall failed", folder.Log);
+            }
+        }
+
+        [Fact]
         public void AnExePackageRunsWithTheRegeneratedFlagsAndFailsOnItsExitCode()
         {
             using (var folder = new TestFolder())
