@@ -38,10 +38,12 @@ namespace CommunityInstaller.Tests
         /// </summary>
         public int Run(params string[] args)
         {
-            var all = new List<string>(args) { "--quiet", "--test-install-dir=" + InstallDir, "--log-output-file=" + LogFile };
-            var settings = InstallerSettings.FromArgs(all);
+            var settings = InstallerSettings.FromArgs(WithSwitches(args));
             return CommandResolver.Resolve(settings).Run(settings);
         }
+
+        private List<string> WithSwitches(string[] args) =>
+            new List<string>(args) { "--quiet", "--test-install-dir=" + InstallDir, "--log-output-file=" + LogFile };
 
         public string Log => File.ReadAllText(LogFile);
 
@@ -61,10 +63,7 @@ namespace CommunityInstaller.Tests
                 File.WriteAllText(file, content);
             }
             var package = System.IO.Path.Combine(Path, name + ".7z");
-            var zip = Process.Start(new ProcessStartInfo("7z", $"a -bd \"{package}\" .") { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
-            zip.StandardOutput.ReadToEnd();
-            zip.WaitForExit();
-            Assert.Equal(0, zip.ExitCode);
+            Assert.Equal(0, RunProcess("7z", $"a -bd \"{package}\" .", root));
             return package;
         }
 
@@ -79,9 +78,7 @@ namespace CommunityInstaller.Tests
                 "System.IO.File.WriteAllText(System.Environment.GetEnvironmentVariable(\"CHILD_ARGS_FILE\"), line); System.Console.WriteLine(\"child: \" + line); " +
                 "return int.Parse(System.Environment.GetEnvironmentVariable(\"CHILD_EXIT\") ?? \"0\"); } }");
             var program = System.IO.Path.Combine(Path, name);
-            var compiler = Process.Start(new ProcessStartInfo("mcs", $"-out:\"{program}\" \"{source}\"") { UseShellExecute = false });
-            compiler.WaitForExit();
-            Assert.Equal(0, compiler.ExitCode);
+            Assert.Equal(0, RunProcess("mcs", $"-out:\"{program}\" \"{source}\""));
             Environment.SetEnvironmentVariable("CHILD_ARGS_FILE", ChildArgsFile);
             return program;
         }
@@ -95,32 +92,30 @@ namespace CommunityInstaller.Tests
             var rc = System.IO.Path.Combine(Path, "package.rc");
             File.WriteAllText(rc, $"{resourceName} RCDATA \"{file}\"");
             var res = System.IO.Path.Combine(Path, "package.res");
-            RunTool("x86_64-w64-mingw32-windres", $"--preprocessor=cat -i \"{rc}\" -O res -o \"{res}\"");
+            Assert.Equal(0, RunProcess("x86_64-w64-mingw32-windres", $"--preprocessor=cat -i \"{rc}\" -O res -o \"{res}\""));
             var source = System.IO.Path.Combine(Path, "installer.cs");
             File.WriteAllText(source, "class Installer { static int Main(string[] args) => (int)System.Reflection.Assembly.LoadFrom(@\"" +
                 typeof(Program).Assembly.Location + "\").EntryPoint.Invoke(null, new object[] { args }); }");
             var installer = System.IO.Path.Combine(Path, "installer.exe");
-            RunTool("mcs", $"-win32res:\"{res}\" -out:\"{installer}\" \"{source}\"");
+            Assert.Equal(0, RunProcess("mcs", $"-win32res:\"{res}\" -out:\"{installer}\" \"{source}\""));
             return installer;
         }
 
         /// <summary>
         /// Runs an executable under Mono as its own process, with the switches Run adds.
         /// </summary>
-        public int Start(string executable, params string[] args)
+        public int Start(string executable, params string[] args) =>
+            RunProcess("mono", $"\"{executable}\" \"{string.Join("\" \"", WithSwitches(args))}\"");
+
+        /// <summary>
+        /// Runs a program to its end, its output read and dropped; returns its exit code.
+        /// </summary>
+        private static int RunProcess(string program, string arguments, string workingDirectory = null)
         {
-            var all = string.Join(" ", args) + $" --quiet --test-install-dir=\"{InstallDir}\" --log-output-file=\"{LogFile}\"";
-            var process = Process.Start(new ProcessStartInfo("mono", $"\"{executable}\" {all}") { UseShellExecute = false, RedirectStandardOutput = true });
+            var process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = workingDirectory ?? "", UseShellExecute = false, RedirectStandardOutput = true });
             process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return process.ExitCode;
-        }
-
-        private static void RunTool(string tool, string arguments)
-        {
-            var process = Process.Start(new ProcessStartInfo(tool, arguments) { UseShellExecute = false });
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
         }
 
         public string ChildArgsFile => System.IO.Path.Combine(Path, "child-args.txt");
