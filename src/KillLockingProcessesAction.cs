@@ -125,18 +125,19 @@ namespace CommunityInstaller
             var currentApp = Application.Current;
             if (currentApp == null)
             {
-                // WPF windows need an STA thread. With no running Application, the dialog gets its
-                // own Application, on a new STA thread if the current thread is not STA.
+                // WPF windows need an STA thread. With no running Application, the dialog runs
+                // modally without one (an Application would stay behind once shut down, and a
+                // second one is refused), on a new STA thread if the current thread is not STA.
                 if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
                 {
-                    return RunDialogInNewApplication(processes);
+                    return RunDialogWithoutApplication(processes);
                 }
 
                 // Stays Cancel if the dialog thread ends without setting a result.
                 var result = PromptForActionResult.Cancel;
                 var thread = new Thread(() =>
                 {
-                    result = RunDialogInNewApplication(processes);
+                    result = RunDialogWithoutApplication(processes);
                 });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
@@ -145,17 +146,20 @@ namespace CommunityInstaller
             }
             else
             {
-                var lpd = new LockingProcessesDialog(processes);
-                lpd.ShowDialog();
-                return lpd.Result;
+                // The running Application's thread is STA; this one may not be.
+                return currentApp.Dispatcher.Invoke(() =>
+                {
+                    var lpd = new LockingProcessesDialog(processes);
+                    lpd.ShowDialog();
+                    return lpd.Result;
+                });
             }
         }
 
-        private static PromptForActionResult RunDialogInNewApplication(List<ResourceManager.RMProcessInfo> processes)
+        private static PromptForActionResult RunDialogWithoutApplication(List<ResourceManager.RMProcessInfo> processes)
         {
             var lpd = new LockingProcessesDialog(processes);
-            var app = new Application();
-            app.Run(lpd);
+            lpd.ShowDialog();
             return lpd.Result;
         }
 
