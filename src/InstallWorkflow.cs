@@ -622,6 +622,8 @@ namespace CommunityInstaller
             }
             catch (Exception e)
             {
+                // The rollback doesn't undo the registration, so it goes here.
+                RegisterProductStep.Unregister(ManifestStep.Manifest);
                 throw new Exception("Failed to finish background job: " + e.Message, e);
             }
 
