@@ -147,11 +147,13 @@ namespace CommunityInstaller
                     _log.LogOut("Downloading");
                     await download.DoAsync(cancelToken);
                 }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch (Exception e)
                 {
-                    // Wraps the error so the failure message names the download stage. An
-                    // OperationCanceledException thrown during download becomes a plain Exception
-                    // here and takes the failure path, not the cancel path.
+                    // Wraps the error so the failure message names the download stage.
                     throw new Exception("Download failed: " + e.Message, e);
                 }
 
@@ -216,12 +218,11 @@ namespace CommunityInstaller
         
         private async Task HandleLegacyMsiAsync(string localPackagePath)
         {
-            // The wizard is hidden while msiexec runs with elevation via the "runas" verb. The
-            // MSI's own exit code is not checked.
+            // The wizard is hidden while msiexec runs with elevation via the "runas" verb.
             _callback.Hide();
             await Task.Run(() =>
             {
-                var installer = Process.Start(new ProcessStartInfo
+                using var installer = Process.Start(new ProcessStartInfo
                 {
                     FileName = @"msiexec",
                     Arguments = @"/i """ + localPackagePath + @""" LAUNCH_APPLICATION_ON=""1""",
@@ -229,6 +230,11 @@ namespace CommunityInstaller
                     UseShellExecute = true,
                 });
                 installer.WaitForExit();
+                // 3010: installed, a restart is needed to finish.
+                if (installer.ExitCode != 0 && installer.ExitCode != 3010)
+                {
+                    throw new Exception($"msiexec exit code {installer.ExitCode}");
+                }
             });
             // don't go back to the wizard since it worked
             _callback.CloseWithoutConfirm();
@@ -320,16 +326,14 @@ namespace CommunityInstaller
         }
 
         /// <summary>
-        /// Records install analytics around the package handler. The try only covers exceptions
-        /// thrown synchronously while the task is created; exceptions raised after the first await
-        /// surface through the returned task instead.
+        /// Records install analytics around the package handler: its failure or cancellation.
         /// </summary>
-        private Task<int> HandleD4WPackageAsync(CancellationToken cancelToken, string localPackagePath)
+        private async Task<int> HandleD4WPackageAsync(CancellationToken cancelToken, string localPackagePath)
         {
             _analytics.TrackEventInstallStarted(_installerSettings.InstallSettings.Package, _installerSettings.InstallSettings.FallbackUrl);
             try
             {
-                return DoHandleD4WPackageAsync(cancelToken, localPackagePath);
+                return await DoHandleD4WPackageAsync(cancelToken, localPackagePath);
             }
             catch (OperationCanceledException)
             {
