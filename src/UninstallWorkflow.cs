@@ -147,14 +147,19 @@ namespace CommunityInstaller
             {
                 _log.LogOut("Unregistering product");
                 RegisterProductStep.Unregister(_existingManifest);
-                _log.LogOut("Cancel pending background download");
-                // Runs in the same try as Unregister, so if unregistering throws, the background
-                // job is not cancelled.
-                new BackgroundTransfer(_logManager, _analytics).CancelCurrentJob();
             }
             catch (Exception e)
             {
                 _log.LogError("Failed to unregister", e);
+            }
+            try
+            {
+                _log.LogOut("Cancel pending background download");
+                new BackgroundTransfer(_logManager, _analytics).CancelCurrentJob();
+            }
+            catch (Exception e)
+            {
+                _log.LogError("Failed to cancel pending background download", e);
             }
 
             // A patch update keeps the installed files, because the patch is applied on top of
