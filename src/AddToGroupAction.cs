@@ -33,7 +33,7 @@ namespace CommunityInstaller
             {
                 // Binds to a group on this machine only, so GroupName must already exist locally
                 // when this step runs.
-                var group = new DirectoryEntry($"WinNT://{Environment.MachineName}/{GroupName},group");
+                using var group = new DirectoryEntry($"WinNT://{Environment.MachineName}/{GroupName},group");
                 AddUserToGroup(group, WindowsIdentity.GetCurrent().Name);
             });
 

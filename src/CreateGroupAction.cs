@@ -35,7 +35,7 @@ namespace CommunityInstaller
                 using (var pc = new PrincipalContext(ContextType.Machine))
                 {
                     // check that the group doesn't already exist
-                    var g = GroupPrincipal.FindByIdentity(pc, GroupName);
+                    using var g = GroupPrincipal.FindByIdentity(pc, GroupName);
                     // An existing group counts as success, so running the install again does not
                     // fail.
                     if (g != null)

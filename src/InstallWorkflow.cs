@@ -260,7 +260,7 @@ namespace CommunityInstaller
                 // Output is redirected and read asynchronously so a full pipe cannot block the
                 // child while WaitForExit waits.
                 _log.LogOut("Executing: " + startInfo.FileName + " " + startInfo.Arguments);
-                var installer = Process.Start(startInfo);
+                using var installer = Process.Start(startInfo);
                 installer.OutputDataReceived += (sender, e) =>
                 {
                     if (e.Data != null)

@@ -38,7 +38,7 @@ namespace CommunityInstaller
                 RedirectStandardError = true,
                 RedirectStandardOutput = true
             };
-            var exec = Process.Start(startInfo);
+            using var exec = Process.Start(startInfo);
             var output = new MemoryStream();
             // Both streams are drained at the same time so neither pipe can fill up and stall the
             // child before it exits.

@@ -69,14 +69,18 @@ namespace CommunityInstaller
             try
             {
                 var sb = new StringBuilder();
-                var mc = new System.Management.ManagementClass("Win32_OptionalFeature");
-                foreach (var mo in mc.GetInstances())
+                using var mc = new System.Management.ManagementClass("Win32_OptionalFeature");
+                using var instances = mc.GetInstances();
+                foreach (var mo in instances)
                 {
-                    sb.AppendLine("Feature Name : " + mo.Properties["Name"].Value.ToString());
-                    // An InstallState of 1 is reported as Enabled, and every other state as
-                    // Disabled.
-                    sb.AppendLine("State : " + (mo.Properties["InstallState"].Value.ToString() == "1" ? "Enabled" : "Disabled"));
-                    sb.AppendLine();
+                    using (mo)
+                    {
+                        sb.AppendLine("Feature Name : " + mo.Properties["Name"].Value.ToString());
+                        // An InstallState of 1 is reported as Enabled, and every other state as
+                        // Disabled.
+                        sb.AppendLine("State : " + (mo.Properties["InstallState"].Value.ToString() == "1" ? "Enabled" : "Disabled"));
+                        sb.AppendLine();
+                    }
                 }
 
                 return sb.ToString();
