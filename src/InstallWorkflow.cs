@@ -87,7 +87,7 @@ namespace CommunityInstaller
         private async Task<int> DoProcessAsync(CancellationToken cancelToken)
         {
             Exception error = null;
-            int errorCode = 0;
+            var errorCode = InstallationSucceeded;
             _progress = new WizardProgress();
             // An MSI-based install blocks this one. It returns before any step runs, so nothing is
             // pushed and there is nothing to roll back.
@@ -189,12 +189,12 @@ namespace CommunityInstaller
             catch (OperationCanceledException e)
             {
                 error = e;
-                errorCode = InstallationFailed;
+                errorCode = InstallationCancelled;
             }
             catch (Exception e)
             {
                 error = e;
-                errorCode = InstallationCancelled;
+                errorCode = InstallationFailed;
             }
 
             // Both error paths roll back completed steps before the message is shown. Any other
@@ -202,11 +202,11 @@ namespace CommunityInstaller
             // up-to-date.
             switch (errorCode)
             {
-                case InstallationFailed:
+                case InstallationCancelled:
                     await Rollback();
                     _callback.SetFailureMessage(_progress.Version, "Installation canceled", "");
                     return InstallationCancelled;
-                case InstallationCancelled:
+                case InstallationFailed:
                     _log.LogError("Installation failed", error);
                     await Rollback();
                     _callback.SetFailureMessage(_progress.Version, "Installation failed", error.Message+"\n"+error.StackTrace);
@@ -355,7 +355,7 @@ namespace CommunityInstaller
         private async Task<int> DoHandleD4WPackageAsync(CancellationToken cancelToken, string localPackagePath)
         {
             // Manifest
-            var ManifestStep = new ExtractManifestStep(_logManager, _progress, _installerSettings)
+            var manifestStep = new ExtractManifestStep(_logManager, _progress, _installerSettings)
             {
                 BasePath = InstallPath(_installerSettings),
                 Analytics = _analytics,
@@ -365,7 +365,7 @@ namespace CommunityInstaller
             try
             {
                 _log.LogOut("Extracting manifest");
-                await ManifestStep.DoAsync(cancelToken);
+                await manifestStep.DoAsync(cancelToken);
             }
             catch (OperationCanceledException)
             {
@@ -378,7 +378,7 @@ namespace CommunityInstaller
                 throw new Exception("Manifest extraction failed: " + e.Message, e);
             }
 
-            var manifest = ManifestStep.Manifest;
+            var manifest = manifestStep.Manifest;
             _log.LogOut("Manifest found: version=" + manifest.Version + ", displayVersion=" + manifest.DisplayVersion +
                         ", channelUrl=" + manifest.ChannelUrl);
 
@@ -415,7 +415,7 @@ namespace CommunityInstaller
                 }
             }
 
-            _doneSteps.Push(ManifestStep);
+            _doneSteps.Push(manifestStep);
             cancelToken.ThrowIfCancellationRequested();
             
             // Check if we're even upgrading at all
@@ -550,8 +550,7 @@ namespace CommunityInstaller
                         // may exit the process in unattended mode.
                         var installer = new InstallWorkflow(newSettings.InstallSettings.Package, _logManager, _analytics, _existingEnv, newSettings, _existingManifest);
                         installer.Initialize(_callback);
-                        var result = await installer.ProcessAsync(cancelToken);
-                        return result;
+                        return await installer.ProcessAsync(cancelToken);
                     }
                     throw;
                 }
@@ -608,7 +607,7 @@ namespace CommunityInstaller
                 _log.LogOut("Registering product");
                 // Registration runs after all actions, so it reflects a complete install. A
                 // failure here rolls back every pushed step.
-                RegisterProductStep.Register(InstallPath(_installerSettings), ManifestStep.Manifest, ManifestStep.ManifestJson, _installerSettings);
+                RegisterProductStep.Register(InstallPath(_installerSettings), manifestStep.Manifest, manifestStep.ManifestJson, _installerSettings);
             }
             catch (OperationCanceledException)
             {
@@ -627,7 +626,7 @@ namespace CommunityInstaller
             catch (Exception e)
             {
                 // The rollback doesn't undo the registration, so it goes here.
-                RegisterProductStep.Unregister(ManifestStep.Manifest);
+                RegisterProductStep.Unregister(manifestStep.Manifest);
                 throw new Exception("Failed to finish background job: " + e.Message, e);
             }
 
@@ -656,8 +655,7 @@ namespace CommunityInstaller
                 _log.LogOut("User canceled update");
                 throw new OperationCanceledException();
             }
-            var uninstall = await PerformUninstall(cancelToken, manifest);
-            return uninstall;
+            return await PerformUninstall(cancelToken, manifest);
         }
 
         private static bool IsVersionSuperior(string existingVer, string newVer)
