@@ -11,7 +11,7 @@ namespace CommunityInstaller.Cmd
         private readonly IAnalytics _analytics;
         private readonly ExistingInstallation _existingInstallation;
         private readonly ILog _log;
-        private readonly BackgroundTransfer _backgroundTranfer;
+        private readonly BackgroundTransfer _backgroundTransfer;
 
         public CheckForUpdateHandler(ILogManager logManager, IAnalytics analytics, ExistingInstallation existingInstallation)
         {
@@ -19,7 +19,7 @@ namespace CommunityInstaller.Cmd
             _analytics = analytics;
             _existingInstallation = existingInstallation;
             _log = logManager.GetLog<CheckForUpdateHandler>();
-            _backgroundTranfer = new BackgroundTransfer(_logManager, _analytics);
+            _backgroundTransfer = new BackgroundTransfer(_logManager, _analytics);
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace CommunityInstaller.Cmd
             // before the feed is fetched; a failed transfer is cancelled and a new check proceeds.
             if (settings.UpdateSettings.BackgroundDownload || settings.UpdateSettings.CheckDownload)
             {
-                switch (_backgroundTranfer.CurrentState)
+                switch (_backgroundTransfer.CurrentState)
                 {
                     case BackgroundTransferState.DownloadInProgress:
                         // Already in progress
@@ -43,7 +43,7 @@ namespace CommunityInstaller.Cmd
                         return (int)UpdateHandlerStatus.AlreadyDownloaded;
                     case BackgroundTransferState.DownloadError:
                         // Error
-                        _backgroundTranfer.CancelCurrentJob();
+                        _backgroundTransfer.CancelCurrentJob();
                         break;
                     
                     default:
@@ -146,7 +146,7 @@ namespace CommunityInstaller.Cmd
             {
                 // Start downloading and return
                 _log.LogOut("Start download async");
-                await _backgroundTranfer.StartDownloadAsync(installerUrl, fallbackUrl);
+                await _backgroundTransfer.StartDownloadAsync(installerUrl, fallbackUrl);
                 return UpdateHandlerStatus.DownloadingInBackground;
             }
             if (settings.UpdateSettings.CheckAvailable)

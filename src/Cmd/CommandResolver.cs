@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using CommunityInstaller.Analytics;
 using CommunityInstaller.Stubs;
-using IO = System.IO;
 
 
 namespace CommunityInstaller.Cmd
@@ -19,7 +18,7 @@ namespace CommunityInstaller.Cmd
             var analytics = new SegmentApi(settings, new TrackingSettings(new TrackingIdCreator()), version);
 
             // Quiet mode swaps the graphical wizard for console output.
-            IWizardVisualStateCallback wizardUi = (settings.UISettings.Quiet == false) ? new Wizard() : (IWizardVisualStateCallback)new ConsoleWizardUI();
+            IWizardVisualStateCallback wizardUi = (settings.UISettings.Quiet == false) ? new Wizard() : new ConsoleWizardUI();
 
             ILogManager logManager = GetLogManager(settings);
             var log = logManager.GetLog<Program>();
@@ -63,8 +62,7 @@ namespace CommunityInstaller.Cmd
                 // Creates the log directory first, since the file logger needs it to exist.
                 var dir = new System.IO.FileInfo(logFile).Directory; 
                 dir.Create();
-                var fileManager = new FileLogManager(logFile, settings.LogSettings.AppendLogs);
-                managers.Add(fileManager);
+                managers.Add(new FileLogManager(logFile, settings.LogSettings.AppendLogs));
             }
             catch
             {

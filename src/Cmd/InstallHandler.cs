@@ -38,7 +38,7 @@ namespace CommunityInstaller.Cmd
             // background transfer and is installed by an elevated relaunch.
             if (settings.InstallSettings.Package == "docker:pre-downloaded")
             {
-                (var installerPath, string predownloadedInstallerUrl) = new BackgroundTransfer(_logManager, _analytics).CompleteAsync().Result;
+                var (installerPath, predownloadedInstallerUrl) = new BackgroundTransfer(_logManager, _analytics).CompleteAsync().Result;
                 // The rebuilt settings keep only the fallback URL; any other install settings are
                 // dropped.
                 settings = new InstallerSettings(settings.Command, settings.GlobalOverrides, settings.UpdateSettings, settings.UISettings, settings.LogSettings,

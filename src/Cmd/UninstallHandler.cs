@@ -28,8 +28,7 @@ namespace CommunityInstaller.Cmd
             // Elevation comes before the temp relaunch here, the reverse of the install order.
             if (_uacModeDetector.IsAdministrator == false)
             {
-                var relaunchResult = _uacModeDetector.RelaunchAsAdmin(installerSettings, null);
-                return relaunchResult;
+                return _uacModeDetector.RelaunchAsAdmin(installerSettings, null);
             }
 
             if (_uacModeDetector.RelaunchFromTemp(installerSettings, _existingInstallation))
