@@ -107,7 +107,7 @@ namespace CommunityInstaller
 
         enum CharCategory
         {
-            Litteral, WhiteSpace, Operator
+            Literal, WhiteSpace, Operator
         }
 
         /// <summary>
@@ -134,10 +134,8 @@ namespace CommunityInstaller
                 {
                     if (category != CharCategory.Operator)
                     {
-                        // The inner check repeats the outer if, so the default branch is never
-                        // taken.
                         if (sb.Length > 0)
-                            yield return sb.Length > 0 ? new Token { Text = sb.ToString(), IsOperator = category == CharCategory.Operator} : default;
+                            yield return new Token { Text = sb.ToString(), IsOperator = category == CharCategory.Operator};
                         sb.Clear();
                         category = CharCategory.Operator;
                     }
@@ -145,18 +143,16 @@ namespace CommunityInstaller
                 }
                 else
                 {
-                    if (category == CharCategory.Litteral)
+                    if (category == CharCategory.Literal)
                     {
                         sb.Append(c);
                         continue;
                     }
 
-                    {
-                        if (sb.Length > 0)
-                            yield return sb.Length > 0 ? new Token { Text = sb.ToString(), IsOperator = category == CharCategory.Operator} : default;
-                        sb.Clear();
-                        category = CharCategory.Litteral;
-                    }
+                    if (sb.Length > 0)
+                        yield return new Token { Text = sb.ToString(), IsOperator = category == CharCategory.Operator};
+                    sb.Clear();
+                    category = CharCategory.Literal;
                     sb.Append(c);
                 }
             }
@@ -164,7 +160,7 @@ namespace CommunityInstaller
             // Flushes the final run, since the text may end without whitespace.
             if (sb.Length > 0)
             {
-                yield return sb.Length > 0 ? new Token { Text = sb.ToString(), IsOperator = category == CharCategory.Operator} : default;
+                yield return new Token { Text = sb.ToString(), IsOperator = category == CharCategory.Operator};
             }
         }
 
