@@ -41,8 +41,8 @@ namespace CommunityInstaller
             foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
             {
                 yield return child;
-                foreach (var descendants in GetVisuals(child))
-                    yield return descendants;
+                foreach (var descendant in GetVisuals(child))
+                    yield return descendant;
             }
         }
 
@@ -57,11 +57,11 @@ namespace CommunityInstaller
             // null.
             if (Assembly.GetExecutingAssembly().GetManifestResourceNames().Contains(jsonFilename))
             {
-                using (var fileStream = new StreamReader(
+                using (var reader = new StreamReader(
                     Assembly.GetExecutingAssembly().GetManifestResourceStream(jsonFilename)
                 ))
                 {
-                    var rootArray = JsonArray.Parse(fileStream.ReadToEnd());
+                    var rootArray = JsonArray.Parse(reader.ReadToEnd());
 
                     foreach (var jel in rootArray)
                     {
@@ -100,12 +100,12 @@ namespace CommunityInstaller
                         while (sec.Blocks.Count > 0)
                             fd.Blocks.Add(sec.Blocks.FirstBlock); // Moving the child element
 
-                        foreach (var fdel in GetVisuals(fd).OfType<Hyperlink>())
+                        foreach (var hyperlink in GetVisuals(fd).OfType<Hyperlink>())
                         {
                             // Clearing the local foreground lets the hyperlink take its colour
                             // from the document styling rather than a colour set in the XAML.
-                            fdel.ClearValue(TextElement.ForegroundProperty);
-                            fdel.Click += (s, a) =>
+                            hyperlink.ClearValue(TextElement.ForegroundProperty);
+                            hyperlink.Click += (s, a) =>
                             {
                                 var href = ((Hyperlink) s).NavigateUri;
                                 Process.Start(href.ToString());

@@ -31,7 +31,7 @@ namespace CommunityInstaller
         {
             // The old progress must be unsubscribed first, or both objects would keep writing to
             // the console.
-            DettachProgress(_progress);
+            DetachProgress(_progress);
             AttachProgress(progress);
         }
 
@@ -104,7 +104,7 @@ namespace CommunityInstaller
             }
         }
 
-        private void DettachProgress(WizardProgress progress)
+        private void DetachProgress(WizardProgress progress)
         {
             if (progress != null)
                 progress.PropertyChanged -= OnProgressPropertyChanged;
