@@ -112,7 +112,6 @@ namespace CommunityInstaller
             Progress.MainText = "Removing files...";
             Progress.SubText = "Removing files";
             await _fileSystem.Delete(BasePath, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(60));
-            return;
         }
 
         public WindowsOSVersionPredicate OSCondition { get; }

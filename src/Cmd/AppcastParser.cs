@@ -54,7 +54,7 @@ namespace CommunityInstaller.Cmd
                     if (InRolloutGroup(latestDisplayVersion, visibility))
                     {
                         _log.LogOut($"Updater in rollout group with visibility {visibility}");
-                        _item = items.ElementAt(1);
+                        _item = nextItem;
                     }
                     else
                     {
