@@ -27,7 +27,7 @@ namespace CommunityInstaller
         {
             // magic numbers to generate crc lookup table
             _checksumTable = Enumerable.Range(0, 0x100).Select(i =>
-            (uint)Enumerable.Range(0, 8).Aggregate((uint)i, (crc, n) =>
+            Enumerable.Range(0, 8).Aggregate((uint)i, (crc, n) =>
             (crc & 1) == 1 ? 0xEDB88320 ^ (crc >> 1) : (crc >> 1))).ToArray();
         }
 
